@@ -1,9 +1,10 @@
 /*
  * Parses /target:, /source:, /waitforexit: and /autorun switches, optionally waits for a process
  * id to end, then moves the source over the target while keeping the old target as target.bak. If
- * that move fails, whatever sits at the target is deleted and the backup is moved back. The source
- * and backup are then deleted, and the target may be started. The file helpers print their own
- * exceptions; anything else is caught and printed in Main.
+ * that move fails, whatever sits at the target is deleted and the backup is moved back; if that
+ * fails too, the backup is kept and the run stops. The source and backup are then deleted, and the
+ * target may be started. The file helpers print their own exceptions; anything else is caught and
+ * printed in Main.
  */
 using System;
 
@@ -110,9 +111,11 @@ namespace AppUpdater
                         // The target is cleared so that the restoring move does not collide with a
                         // partial file.
                         DeleteFile(target);
-                        if (targetfileexists)
+                        if (targetfileexists && !MoveFile(target + ".bak", target))
                         {
-                            MoveFile(target + ".bak", target);
+                            // The backup is now the only copy of the old target, so it must stay.
+                            Console.WriteLine("failed restoring target file from backup.");
+                            return;
                         }
                     }
                     else
