@@ -69,24 +69,24 @@ namespace AppUpdater
                 if (waitforexit != 0)
                 {
                     Console.WriteLine("waiting for process to exit: " + waitforexit);
-                    System.Diagnostics.Process tmp = null;
+                    System.Diagnostics.Process process = null;
                     try
                     {
                         // GetProcessById throws when no process has that id, and the empty catch
                         // turns that into a null result.
-                        tmp = System.Diagnostics.Process.GetProcessById(waitforexit);
+                        process = System.Diagnostics.Process.GetProcessById(waitforexit);
                     }
                     catch
                     {
                     }
 
-                    if (tmp == null)
+                    if (process == null)
                     {
                         Console.WriteLine("process not found, skipping wait.");
                     }
                     else
                     {
-                        tmp.WaitForExit();
+                        process.WaitForExit();
                     }
                 }
 
